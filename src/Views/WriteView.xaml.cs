@@ -1,0 +1,19 @@
+using Avalonia.Controls;
+using Avalonia.Markup.Xaml;
+
+namespace Flasher.UI.Avalon.Views
+{
+    public class WriteView : UserControl
+    {
+        public WriteView()
+        {
+            // Loads the XAML markup paired with this control.
+            InitializeComponent();
+        }
+
+        private void InitializeComponent()
+        {
+            AvaloniaXamlLoader.Load(this);
+        }
+    }
+}
