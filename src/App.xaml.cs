@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml;
+using Flasher.UI.Avalon.Services;
 using Flasher.UI.Avalon.ViewModels;
 using Flasher.UI.Avalon.Views;
 
@@ -19,7 +20,7 @@ namespace Flasher.UI.Avalon
             {
                 desktop.MainWindow = new MainWindow
                 {
-                    DataContext = new MainWindowViewModel(),
+                    DataContext = new MainWindowViewModel(new FlashingService()),
                 };
             }
 

@@ -9,7 +9,7 @@ namespace Flasher.UI.Avalon
     {
         public bool SupportsRecycling => false;
 
-        public IControl Build(object data)
+        public Control Build(object data)
         {
             // Maps a view model to its view by name, for example ViewModels.ReadViewModel to
             // Views.ReadView; every "ViewModel" in the full name is replaced.

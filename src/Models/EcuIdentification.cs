@@ -8,6 +8,7 @@ namespace Flasher.UI.Avalon.Models
         /// </summary>
         internal EcuIdentification(EcuConnection connection)
         {
+            EcuType = connection.EcuType;
             HardwareNumber = connection.HardwareNumber;
             SoftwareNumber = connection.SoftwareNumber;
             FirmwareVersion = connection.FirmwareVersion;

@@ -57,19 +57,18 @@ namespace Flasher.UI.Avalon.ViewModels
         public ReactiveCommand<Unit, Unit> SaveButtonClickedCommand => _saveButtonClickedCommand;
 
         /// <summary>
-        /// Clears the loaded binary, the ECU reference and the shown names, so save stays
-        /// disallowed until a new file is opened.
+        /// Clears the loaded binary and the shown names, so save stays disallowed until a new file
+        /// is opened. The unit stays, since the correction needs it.
         /// </summary>
         public void Update()
         {
             _binary = null;
-            _ecu = null;
             BinaryName = string.Empty;
             BinaryFirmwareVersion = string.Empty;
-            base.ResetWorkOutput();
+            base.ClearStatus();
         }
 
-        private void UserControlPointerPressed(PointerPressedEventArgs e) => HandlePointerPress();
+        private void UserControlPointerPressed(PointerPressedEventArgs e) => OnIsViewEnabledChanged();
 
         private async Task OpenButtonClickedAsync()
         {
@@ -80,25 +79,25 @@ namespace Flasher.UI.Avalon.ViewModels
 
             try
             {
-                StartWork();
+                WorkStarted();
 
-                // Runs after StartWork, so the reset happens while the view already counts as
+                // Runs after WorkStarted, so the reset happens while the view already counts as
                 // busy.
                 Update();
 
                 var workProgress = new Progress<string>(WorkOutput);
 
-                TransferProperties result = await DisplayOpenDialog();
+                OpenFileResult result = await OpenFile();
 
                 // A cancelled dialog returns null, leaving the view in its cleared state.
                 if (result != null)
                 {
-                    BinaryName = result.GetName();
-                    _binary = result.GetData();
+                    BinaryName = result.Filename;
+                    _binary = result.FileAsBytes;
 
                     // Ends the first work session before the correction pass starts a second one
                     // that reports through the progress.
-                    Finished();
+                    WorkFinished();
                     StartWork(workProgress);
                 }
             }
@@ -110,9 +109,9 @@ namespace Flasher.UI.Avalon.ViewModels
             }
             finally
             {
-                EndWork();
-                // Save is re-evaluated only after EndWork, because IsSaveAllowed requires that no
-                // work is ongoing.
+                WorkFinished();
+                // Save is re-evaluated only after WorkFinished, because IsSaveAllowed requires that
+                // no work is ongoing.
                 IsSaveEnabled = IsSaveAllowed;
             }
         }
@@ -126,11 +125,11 @@ namespace Flasher.UI.Avalon.ViewModels
 
             try
             {
-                StartWork();
+                WorkStarted();
 
                 var workProgress = new Progress<string>(SaveWorkOutput);
                 // WorkTask is stored before awaiting so other code can see the save still running.
-                WorkTask = StartSave(workProgress, BinaryName, _binary);
+                WorkTask = SaveFile(workProgress, BinaryName, _binary);
 
                 await WorkTask;
             }
@@ -141,7 +140,7 @@ namespace Flasher.UI.Avalon.ViewModels
             }
             finally
             {
-                EndWork();
+                WorkFinished();
             }
         }
 
@@ -175,8 +174,8 @@ namespace Flasher.UI.Avalon.ViewModels
             }
         }
 
-        private void WorkOutput(string output) => WorkDisplayOutput(output);
+        private void WorkOutput(string output) => AppendStatus(output);
 
-        private void SaveWorkOutput(string output) => WorkDisplayOutput(output);
+        private void SaveWorkOutput(string output) => AppendStatus(output);
     }
 }

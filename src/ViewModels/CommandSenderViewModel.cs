@@ -1,4 +1,5 @@
 using Flasher.Core;
+using Flasher.UI.Avalon.Messages;
 using Avalonia.Input;
 using System;
 using System.Linq;
@@ -40,7 +41,7 @@ namespace Flasher.UI.Avalon.ViewModels
             _sendCommandButtonClickedCommand = ReactiveCommand.CreateFromTask(SendCommandButtonClickedAsync, this.WhenAnyValue(x => x.IsViewEnabled));
 
             MessageBus.Current.Listen<SetProgramSplash>().Subscribe(message => OnSetProgramSplash(message));
-            MessageBus.Current.Listen<ViewSelect>().Subscribe(message => OnViewSelect(message));
+            MessageBus.Current.Listen<RequestFlasherPorts>().Subscribe(message => OnViewSelect(message));
         }
 
         public string Icon
@@ -75,10 +76,10 @@ namespace Flasher.UI.Avalon.ViewModels
 
         public void Update()
         {
-            base.ResetWorkOutput();
+            base.ClearStatus();
         }
 
-        private void UserControlPointerPressed(PointerPressedEventArgs e) => HandlePointerPress();
+        private void UserControlPointerPressed(PointerPressedEventArgs e) => OnIsViewEnabledChanged();
 
         private async Task SendCommandButtonClickedAsync()
         {
@@ -89,7 +90,7 @@ namespace Flasher.UI.Avalon.ViewModels
 
             try
             {
-                StartWork();
+                WorkStarted();
 
                 Update();
 
@@ -111,7 +112,7 @@ namespace Flasher.UI.Avalon.ViewModels
             }
             finally
             {
-                EndWork();
+                WorkFinished();
             }
         }
 
@@ -121,7 +122,7 @@ namespace Flasher.UI.Avalon.ViewModels
         /// The view is enabled exactly when the selected ECU is non-null, and that ECU becomes the
         /// send target.
         /// </summary>
-        private void OnViewSelect(ViewSelect message)
+        private void OnViewSelect(RequestFlasherPorts message)
         {
             IsViewEnabled = message.GetEcu() != null;
             _ecu = message.GetEcu();
@@ -224,6 +225,6 @@ namespace Flasher.UI.Avalon.ViewModels
                              .ToArray();
         }
 
-        private void WorkOutput(string output) => WorkDisplayOutput(output);
+        private void WorkOutput(string output) => AppendStatus(output);
     }
 }

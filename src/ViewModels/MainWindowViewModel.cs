@@ -22,6 +22,8 @@
       private readonly ReactiveCommand<PointerReleasedEventArgs,Unit> _comboBoxPointerReleasedCommand;
       private readonly ReactiveCommand<Unit, Unit> _identifyButtonClickedCommand;
       private readonly ObservableCollection<INavigationViewModel> _pages;
+      private readonly ObservableCollection<string> _devices;
+      private string _selectedDevice;
       private bool _isMenuOpen;
       private IBrush _connectionStatusColor;
       /// <summary>
@@ -42,6 +44,29 @@
       public ReactiveCommand<PointerReleasedEventArgs, Unit> ComboBoxPointerReleasedCommand => _comboBoxPointerReleasedCommand;
       public ReactiveCommand<Unit, Unit> IdentifyButtonClickedCommand => _identifyButtonClickedCommand;
       public ObservableCollection<INavigationViewModel> Pages => _pages;
+      /// <summary>
+      /// The serial ports the unit's port is chosen from.
+      /// </summary>
+      public ObservableCollection<string> Devices => _devices;
+
+      public string SelectedDevice
+      {
+          get => _selectedDevice;
+          set => this.RaiseAndSetIfChanged(ref _selectedDevice, value);
+      }
+
+      /// <summary>
+      /// Choosing a page in the menu shows it and resets it.
+      /// </summary>
+      public INavigationViewModel? SelectedPage
+      {
+          get => CurrentPage as INavigationViewModel;
+          set
+          {
+              CurrentPage = value as ViewModelBase;
+              value?.Navigate();
+          }
+      }
 
       public IBrush ConnectionStatusColor
       {
@@ -130,6 +155,7 @@
       {
           _flashingService = flashingService;
           _pages = new ObservableCollection<INavigationViewModel>();
+          _devices = new ObservableCollection<string>(flashingService.GetPortNames());
 
           ConnectionStatusColor = _offSC;
 
@@ -143,8 +169,17 @@
           // the device rather than the outcome of each command.
           MessageBus.Current.Listen<DeviceConnectionStatus>()
               .Subscribe(b => ConnectedAction(b.IsConnected));
-          MessageBus.Current.Listen<FlasherInfoMessage>()
+          MessageBus.Current.Listen<RaiseIsViewEnabledChangedEventMessage>()
               .Subscribe(FlasherInfoMessageAction);
+          MessageBus.Current.Listen<StatusUpdateEventMessage>()
+              .Subscribe(m => StatusText = m.Status);
+
+          _pages.Add(new ReadViewModel());
+          _pages.Add(new WriteViewModel());
+          _pages.Add(new ChecksumCorrectionViewModel());
+          _pages.Add(new CommandSenderViewModel());
+          _pages.Add(new ResetAdaptationViewModel());
+          _pages.Add(new SettingsViewModel());
 
           // Each command is built from a task, so it counts as executing until the awaited work
           // finishes.
@@ -154,14 +189,14 @@
           _identifyButtonClickedCommand = ReactiveCommand.CreateFromTask(IdentifyButtonClicked);
       }
 
-      private void FlasherInfoMessageAction(FlasherInfoMessage flasherInfoMessage)
+      private void FlasherInfoMessageAction(RaiseIsViewEnabledChangedEventMessage flasherInfoMessage)
       {
           // The enabled state of the view is taken from the message only while connected. The menu
           // state is always applied.
           if(IsConnected)
             IsViewEnabled = flasherInfoMessage.IsViewEnabled;
 
-          IsMenuOpen = flasherInfoMessage.IsMenuOpen;
+          IsMenuOpen = flasherInfoMessage.CanNavigateBack;
       }
 
       private async Task ExecuteOnReadECUInfo()
@@ -252,7 +287,7 @@
       private void SendMessage(string message)
       {
           // Each error becomes its own log message carrying only the exception text.
-          var logMessage = new LogMessage();
+          var logMessage = new StatusUpdateEventMessage();
           logMessage.Log(message);
           MessageBus.Current.SendMessage(logMessage);
       }

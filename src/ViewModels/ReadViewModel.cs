@@ -44,19 +44,19 @@ namespace Flasher.UI.Avalon.ViewModels
             IsCancelVisible = false;
 
             ResetReadData();
-            MaySignalNoWorkOngoing();
+            WorkFinished();
         }
 
         #region CommandProcessing
 
         private void OnUserControlPointerPressedCommand(PointerPressedEventArgs obj)
         {
-            MaySignalWorkOngoing();
+            OnIsViewEnabledChanged();
         }
 
         private void OnAbortButtonClickedCommand()
         {
-            MayCancelWork();
+            CancelWork();
         }
 
         private async Task OnFullReadButtonClickedCommand()
@@ -79,7 +79,7 @@ namespace Flasher.UI.Avalon.ViewModels
                 IProgress<string> statusMessage = new Progress<string>(OnReadStatusMessage);
                 IProgress<int> progressIndicator = new Progress<int>(OnReadProgressIndicator);
 
-                var cancellationToken = MayGetCancellationTokenSource();
+                var cancellationToken = BeginWork();
                 IsCancelVisible = true;
 
                 // Task.Run gets the same token, so a cancel before the delegate starts faults the
@@ -96,14 +96,14 @@ namespace Flasher.UI.Avalon.ViewModels
                 // Clears progress, buttons and any partial readResult so a failed read can never
                 // be saved as if complete.
                 Initialize();
-                PostToConsole(Resources.CouldNotRead + readException.Message);
+                AppendStatus(Resources.CouldNotRead + readException.Message);
             }
             finally
             {
                 // Runs on success, failure and cancel alike, so the port is closed after every
                 // read attempt.
                 ResetProgress();
-                MaySignalWorkFinished();
+                WorkFinished();
                 IsCancelVisible = false;
             }
         }
@@ -123,7 +123,7 @@ namespace Flasher.UI.Avalon.ViewModels
                 IProgress<string> statusMessage = new Progress<string>(OnPartialReadStatusMessage);
                 IProgress<int> progressIndicator = new Progress<int>(OnPartialReadProgressIndicator);
 
-                var cancellationToken = MayGetCancellationTokenSource();
+                var cancellationToken = BeginWork();
                 IsCancelVisible = true;
 
                 await (WorkTask = Task.Run(() => DoPartialRead(CurrentBaudrate, statusMessage, progressIndicator, cancellationToken), cancellationToken));
@@ -133,12 +133,12 @@ namespace Flasher.UI.Avalon.ViewModels
             catch (Exception readException)
             {
                 Initialize();
-                PostToConsole(Resources.CouldNotRead + readException.Message);
+                AppendStatus(Resources.CouldNotRead + readException.Message);
             }
             finally
             {
                 ResetProgress();
-                MaySignalWorkFinished();
+                WorkFinished();
                 IsCancelVisible = false;
             }
         }
@@ -162,17 +162,17 @@ namespace Flasher.UI.Avalon.ViewModels
             catch (Exception saveException)
             {
                 // The save failure reuses the read-failure prefix from the resources.
-                PostToConsole(Resources.CouldNotRead + saveException.Message);
+                AppendStatus(Resources.CouldNotRead + saveException.Message);
             }
             finally
             {
-                MaySignalWorkFinished();
+                WorkFinished();
             }
         }
 
         private void OnDialogResultAdaptationCommand(FlasherMessages.dlgAdaptationResult msg)
         {
-            PostToConsole(msg.Result());
+            AppendStatus(msg.Result());
         }
 
         #endregion CommandProcessing
@@ -210,7 +210,7 @@ namespace Flasher.UI.Avalon.ViewModels
 
             // The prefix is name, software version and size, each followed by the separator, so it
             // ends with a separator.
-            await WriteReadDataToFile(statusMessage, from.GetName() + Resources.FileNameSeparator + softwareVersion + Resources.FileNameSeparator + sizeInKiloBytes + Resources.FileNameSeparator, readResult, default(CancellationToken));
+            await SaveFile(statusMessage, from.GetName() + Resources.FileNameSeparator + softwareVersion + Resources.FileNameSeparator + sizeInKiloBytes + Resources.FileNameSeparator, readResult, default(CancellationToken));
         }
 
         #endregion Threadsafe Commands
@@ -227,7 +227,7 @@ namespace Flasher.UI.Avalon.ViewModels
             }
             catch (Exception closeException)
             {
-                PostToConsole(Resources.CouldNotClose + closeException.Message);
+                AppendStatus(Resources.CouldNotClose + closeException.Message);
             }
         }
 
@@ -246,7 +246,7 @@ namespace Flasher.UI.Avalon.ViewModels
 
         private void OnReadStatusMessage(string message)
         {
-            PostToConsole(message);
+            AppendStatus(message);
         }
 
         private void OnReadProgressIndicator(int progress)
@@ -256,7 +256,7 @@ namespace Flasher.UI.Avalon.ViewModels
 
         private void OnPartialReadStatusMessage(string message)
         {
-            PostToConsole(message);
+            AppendStatus(message);
         }
 
         private void OnPartialReadProgressIndicator(int progress)
@@ -266,7 +266,7 @@ namespace Flasher.UI.Avalon.ViewModels
 
         private void OnSaveStatusMessage(string message)
         {
-            PostToConsole(message);
+            AppendStatus(message);
         }
 
         #endregion Threadsafe Callbacks

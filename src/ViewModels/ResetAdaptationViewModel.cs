@@ -5,6 +5,7 @@ using System.Reactive;
 using System.Threading;
 using System.Threading.Tasks;
 using Avalonia.Input;
+using Flasher.UI.Avalon.Messages;
 using Flasher.UI.Avalon.Properties;
 using ReactiveUI;
 
@@ -64,24 +65,25 @@ namespace Flasher.UI.Avalon.ViewModels
 
             MessageBus.Current.Listen<FlasherMessages.dlgAdaptationResult>().Subscribe(msg => OnDialogResultAdaptationCommand(msg));
             MessageBus.Current.Listen<FlasherMessages.dlgAdaptationChannel>().Subscribe(msg => OnDialogChannelAdaptationCommand(msg));
+            MessageBus.Current.Listen<RequestFlasherPorts>().Subscribe(msg => OnRequestFlasherPorts(msg));
         }
 
         public void Initialize()
         {
             SelectAll = false;
-            MaySignalNoWorkOngoing();
+            WorkFinished();
         }
 
         #region CommandProcessing
 
         private void OnUserControlPointerPressedCommand(PointerPressedEventArgs obj)
         {
-            MaySignalWorkOngoing();
+            OnIsViewEnabledChanged();
         }
 
         private void OnDialogResultAdaptationCommand(FlasherMessages.dlgAdaptationResult msg)
         {
-            PostToConsole(msg.Result());
+            AppendStatus(msg.Result());
         }
 
         private async Task OnClearButtonClickedCommand()
@@ -95,7 +97,7 @@ namespace Flasher.UI.Avalon.ViewModels
             {
                 MayClearCancellationTokenSource();
                 // Marks the view idle before starting instead of signalling work ongoing.
-                MaySignalNoWorkOngoing();
+                WorkFinished();
                 IProgress<string> statusMessage = new Progress<string>(OnClearStatusMessage);
 
                 // The Where is lazy, so selection is read while DoResetAdaptations enumerates it,
@@ -105,7 +107,7 @@ namespace Flasher.UI.Avalon.ViewModels
             catch (Exception readException)
             {
                 Initialize();
-                PostToConsole(Resources.CouldNotRead + readException.Message);
+                AppendStatus(Resources.CouldNotRead + readException.Message);
             }
             finally
             {
@@ -117,13 +119,13 @@ namespace Flasher.UI.Avalon.ViewModels
                     adaptationViewModel.IsSelected = false;
                 }
 
-                MaySignalWorkFinished();
+                WorkFinished();
             }
         }
 
         private void OnClearStatusMessage(String message)
         {
-            PostToConsole(message);
+            AppendStatus(message);
         }
 
         #endregion

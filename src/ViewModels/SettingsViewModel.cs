@@ -37,14 +37,16 @@ namespace Flasher.UI.Avalon.ViewModels
 
         public void Initialize()
         {
-            MaySignalNoWorkOngoing();
+            WorkFinished();
         }
+
+        public void Navigate() => Initialize();
 
         #region CommandProcessing
 
         private void OnUserControlPointerPressedCommand(PointerPressedEventArgs obj)
         {
-            MaySignalWorkOngoing();
+            OnIsViewEnabledChanged();
         }
 
         private void SendSettingsMessage()

@@ -73,6 +73,12 @@ namespace Flasher.UI.Avalon.ViewModels
             return _workCancellationTokenSource.Token;
         }
 
+        private protected void MayClearCancellationTokenSource()
+        {
+            // Drops the current source, so a cancel before the next BeginWork reaches no job.
+            _workCancellationTokenSource = null;
+        }
+
         private protected void CancelWork()
         {
             // The null check allows cancel before any work has begun.

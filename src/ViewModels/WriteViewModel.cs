@@ -303,7 +303,7 @@ namespace Flasher.UI.Avalon.ViewModels
             try
             {
                 // Failures are logged and not rethrown, so the cleanup in finally always finishes.
-                MS4x?.ClosePort(true);
+                MS4x?.Close();
             }
             catch (Exception)
             {
