@@ -172,7 +172,7 @@
           MessageBus.Current.Listen<RaiseIsViewEnabledChangedEventMessage>()
               .Subscribe(FlasherInfoMessageAction);
           MessageBus.Current.Listen<StatusUpdateEventMessage>()
-              .Subscribe(m => StatusText = m.Status);
+              .Subscribe(m => AppendStatus(m.Status));
 
           _pages.Add(new ReadViewModel());
           _pages.Add(new WriteViewModel());
