@@ -114,9 +114,9 @@ namespace Flasher.UI.Avalon.ViewModels
             };
             string[] files = await dialog.ShowAsync(GetMainWindow());
 
-            // A cancelled dialog returns null, and then the method returns null instead of
-            // throwing.
-            if (files != null && files.First() != null)
+            // A cancelled dialog returns null or no file, and then the method returns null instead
+            // of throwing.
+            if (files != null && files.FirstOrDefault() != null)
             {
                 string filePath = files.First();
                 // Reads the whole image into memory. A read error propagates to the caller.
