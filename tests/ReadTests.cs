@@ -1,9 +1,11 @@
 using System;
 using System.Reactive.Linq;
 using System.Reactive.Threading.Tasks;
+using System.Text;
 using System.Threading.Tasks;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
+using Flasher.Core;
 using Flasher.UI.Avalon.Services;
 using Flasher.UI.Avalon.ViewModels;
 using Xunit;
@@ -20,12 +22,17 @@ namespace Flasher.Tests
             using var unit = await Unit.ConnectAsync(image);
             var read = unit.Page<ReadViewModel>();
 
+            var bus = read.Get<FlasherEngine>("bus");
+            string software = Encoding.ASCII.GetString(image, 0x70010, 8);
+
             await read.FullReadButtonClickedCommand.Execute();
             Assert.Equal(image, read.Get<byte[]>("readResult"));
             Assert.True(read.IsSaveVisible);
+            Assert.Equal(software, bus.GetSoftwareVersion(read.Get<byte[]>("readResult")));
 
             await read.PartialReadButtonClickedCommand.Execute();
             Assert.Equal(image[0x70000..], read.Get<byte[]>("readResult"));
+            Assert.Equal(software, bus.GetSoftwareVersion(read.Get<byte[]>("readResult")));
         }
 
         [AvaloniaFact]
