@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using Flasher.UI.Avalon.ViewModels;
-using Ms4xSimulator;
 using Xunit;
 
 namespace Flasher.Tests
@@ -17,9 +16,7 @@ namespace Flasher.Tests
             using var unit = await Unit.ConnectAsync();
             var page = unit.Page<ChecksumCorrectionViewModel>();
             byte[] image = WriteTests.ImageWithFirmware("0110C6");
-            var expected = (byte[])image.Clone();
-            Simulator.StoreChecksum(expected, 0, 0x70000);
-            Simulator.StoreChecksum(expected, 0x70000, 0x80000);
+            byte[] expected = WriteTests.WithChecksumsCorrected(image);
             var lines = new List<string>();
 
             // As Open does: the page is reset, the file's bytes are taken and then corrected.

@@ -36,15 +36,21 @@ namespace Flasher.Tests
             return image;
         }
 
+        internal static byte[] WithChecksumsCorrected(byte[] image)
+        {
+            var corrected = (byte[])image.Clone();
+            Simulator.StoreChecksum(corrected, 0, 0x70000);
+            Simulator.StoreChecksum(corrected, 0x70000, 0x80000);
+            return corrected;
+        }
+
         [AvaloniaFact]
         public async Task FullWriteFlashesTheImageWithItsChecksumsCorrected()
         {
             using var unit = await Unit.ConnectAsync();
             var write = unit.Page<WriteViewModel>();
             byte[] image = ImageWithFirmware("0110C6");
-            var expected = (byte[])image.Clone();
-            Simulator.StoreChecksum(expected, 0, 0x70000);
-            Simulator.StoreChecksum(expected, 0x70000, 0x80000);
+            byte[] expected = WithChecksumsCorrected(image);
             Open(write, image);
 
             await write.FullWriteButtonClickedCommand.Execute();

@@ -65,13 +65,7 @@ namespace Flasher.Core
             _connection.Open(baudRate);
             status.Report($"Reading {length / 1024} KB from 0x{start:X5}...");
             var data = new byte[length];
-            for (int offset = 0; offset < length; offset += EcuConnection.MaxBlock)
-            {
-                token.ThrowIfCancellationRequested();
-                int count = Math.Min(EcuConnection.MaxBlock, length - offset);
-                _connection.ReadMemory(start + offset, count).CopyTo(data, offset);
-                progress.Report((offset + count) * 100 / length);
-            }
+            InBlocks(length, progress, token, (offset, count) => _connection.ReadMemory(start + offset, count).CopyTo(data, offset));
 
             status.Report("Read complete");
             return data;
@@ -86,18 +80,27 @@ namespace Flasher.Core
             status.Report($"Erasing {length / 1024} KB from 0x{start:X5}...");
             _connection.EraseMemory(start, length);
             status.Report("Writing...");
-            for (int offset = 0; offset < length; offset += EcuConnection.MaxBlock)
-            {
-                token.ThrowIfCancellationRequested();
-                int count = Math.Min(EcuConnection.MaxBlock, length - offset);
-                _connection.WriteMemory(start + offset, image[(start + offset)..(start + offset + count)]);
-                progress.Report((offset + count) * 100 / length);
-            }
+            InBlocks(length, progress, token, (offset, count) => _connection.WriteMemory(start + offset, image[(start + offset)..(start + offset + count)]));
 
             status.Report("Write complete");
         }
 
         internal void CloseComPort() => _connection.Close();
+
+        /// <summary>
+        /// Walks length bytes in the unit's largest blocks, reporting 0-100 progress and stopping on
+        /// the token.
+        /// </summary>
+        private static void InBlocks(int length, IProgress<int> progress, CancellationToken token, Action<int, int> block)
+        {
+            for (int offset = 0; offset < length; offset += EcuConnection.MaxBlock)
+            {
+                token.ThrowIfCancellationRequested();
+                int count = Math.Min(EcuConnection.MaxBlock, length - offset);
+                block(offset, count);
+                progress.Report((offset + count) * 100 / length);
+            }
+        }
 
         private static void CorrectSection(byte[] image, string name, int start, int end, IProgress<string> progress)
         {
