@@ -151,10 +151,8 @@ namespace Flasher.UI.Avalon.ViewModels
             {
                 progress.Report("Saving file " + returnValue);
                 await File.WriteAllBytesAsync(returnValue, file, cancellationToken);
+                progress.Report("Save complete");
             }
-
-            // This is reported even when the user cancels and nothing is written.
-            progress.Report("Save complete");
         }
 
         private protected void OnIsViewEnabledChanged()
