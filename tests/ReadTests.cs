@@ -22,17 +22,17 @@ namespace Flasher.Tests
             using var unit = await Unit.ConnectAsync(image);
             var read = unit.Page<ReadViewModel>();
 
-            var bus = read.Get<FlasherEngine>("bus");
+            var engine = read.Get<FlasherEngine>("engine");
             string software = Encoding.ASCII.GetString(image, 0x70010, 8);
 
             await read.FullReadButtonClickedCommand.Execute();
             Assert.Equal(image, read.Get<byte[]>("readResult"));
             Assert.True(read.IsSaveVisible);
-            Assert.Equal(software, bus.GetSoftwareVersion(read.Get<byte[]>("readResult")));
+            Assert.Equal(software, engine.GetSoftwareVersion(read.Get<byte[]>("readResult")));
 
             await read.PartialReadButtonClickedCommand.Execute();
             Assert.Equal(image[0x70000..], read.Get<byte[]>("readResult"));
-            Assert.Equal(software, bus.GetSoftwareVersion(read.Get<byte[]>("readResult")));
+            Assert.Equal(software, engine.GetSoftwareVersion(read.Get<byte[]>("readResult")));
         }
 
         [AvaloniaFact]

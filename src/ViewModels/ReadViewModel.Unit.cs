@@ -11,9 +11,9 @@ namespace Flasher.UI.Avalon.ViewModels
 {
     public partial class ReadViewModel
     {
-        private FlasherEngine? bus;
-        private EcuIdentification? from;
-        private int CurrentBaudrate => bus.BaudRate;
+        private FlasherEngine? engine;
+        private EcuIdentification? identification;
+        private int CurrentBaudrate => engine.BaudRate;
 
         public ReadViewModel()
         {
@@ -34,18 +34,18 @@ namespace Flasher.UI.Avalon.ViewModels
 
         private void OnRequestFlasherPorts(RequestFlasherPorts msg)
         {
-            bus = msg.FlashingService.Engine;
-            from = msg.FlashingService.Identification;
+            engine = msg.FlashingService.Engine;
+            identification = msg.FlashingService.Identification;
         }
 
         private void DoFullRead(int baudrate, IProgress<string> status, IProgress<int> progress, CancellationToken token)
         {
-            readResult = bus.Read(baudrate, 0, FlasherEngine.ImageSize, status, progress, token);
+            readResult = engine.Read(baudrate, 0, FlasherEngine.ImageSize, status, progress, token);
         }
 
         private void DoPartialRead(int baudrate, IProgress<string> status, IProgress<int> progress, CancellationToken token)
         {
-            readResult = bus.Read(baudrate, FlasherEngine.CalibrationStart, FlasherEngine.ImageSize - FlasherEngine.CalibrationStart, status, progress, token);
+            readResult = engine.Read(baudrate, FlasherEngine.CalibrationStart, FlasherEngine.ImageSize - FlasherEngine.CalibrationStart, status, progress, token);
         }
     }
 }

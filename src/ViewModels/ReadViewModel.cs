@@ -12,7 +12,7 @@ namespace Flasher.UI.Avalon.ViewModels
     {
         private byte[]? readResult;
         private string? filename;
-        private int progressReading;
+        private int readProgress;
         private bool isCancelVisible;
         private bool isSaveVisible;
         private string? icon;
@@ -21,7 +21,7 @@ namespace Flasher.UI.Avalon.ViewModels
         public string? DisplayName { get => displayName; set => displayName = value; }
         public bool IsCancelVisible { get => isCancelVisible; set => this.RaiseAndSetIfChanged(ref isCancelVisible, value); }
         public bool IsSaveVisible { get => isSaveVisible; set => this.RaiseAndSetIfChanged(ref isSaveVisible, value); }
-        public int ReadProgress { get => this.progressReading; set => this.RaiseAndSetIfChanged(ref progressReading, value); }
+        public int ReadProgress { get => this.readProgress; set => this.RaiseAndSetIfChanged(ref readProgress, value); }
         private readonly ReactiveCommand<PointerPressedEventArgs, Unit> userControlPointerPressedCommand;
         public ReactiveCommand<PointerPressedEventArgs, Unit> UserControlPointerPressedCommand { get => userControlPointerPressedCommand; }
 
@@ -102,7 +102,7 @@ namespace Flasher.UI.Avalon.ViewModels
             {
                 // Runs on success, failure and cancel alike, so the port is closed after every
                 // read attempt.
-                ResetProgress();
+                ClosePort();
                 WorkFinished();
                 IsCancelVisible = false;
             }
@@ -137,7 +137,7 @@ namespace Flasher.UI.Avalon.ViewModels
             }
             finally
             {
-                ResetProgress();
+                ClosePort();
                 WorkFinished();
                 IsCancelVisible = false;
             }
@@ -183,9 +183,9 @@ namespace Flasher.UI.Avalon.ViewModels
         {
             get
             {
-                // Both from and bus are needed: the read runs against bus, and from names the
-                // saved file.
-                return IsViewEnabled && from != null && bus != null && IsNoWorkOngoing;
+                // Both identification and engine are needed: the read runs against engine, and
+                // identification names the saved file.
+                return IsViewEnabled && identification != null && engine != null && IsNoWorkOngoing;
             }
         }
 
@@ -203,27 +203,26 @@ namespace Flasher.UI.Avalon.ViewModels
 
         private async Task WriteReadDataToFileAsync(IProgress<string> statusMessage)
         {
-            string softwareVersion = bus.GetSoftwareVersion(readResult);
+            string softwareVersion = engine.GetSoftwareVersion(readResult);
             // Integer division truncates, e.g. a 1,048,576-byte dump gives 1024 and a 1,500-byte
             // dump gives 1.
             string sizeInKiloBytes = string.Format(Resources.SizeInKiloBytes, readResult.Length / 1024);
 
             // The prefix is name, software version and size, each followed by the separator, so it
             // ends with a separator.
-            await SaveFile(statusMessage, from.GetName() + Resources.FileNameSeparator + softwareVersion + Resources.FileNameSeparator + sizeInKiloBytes + Resources.FileNameSeparator, readResult, default(CancellationToken));
+            await SaveFile(statusMessage, identification.GetName() + Resources.FileNameSeparator + softwareVersion + Resources.FileNameSeparator + sizeInKiloBytes + Resources.FileNameSeparator, readResult, default(CancellationToken));
         }
 
         #endregion Threadsafe Commands
 
         /// <summary>
-        /// Despite its name this only closes the port; failures to close are reported and swallowed
-        /// so they do not hide the read outcome.
+        /// Failures to close are reported and swallowed so they do not hide the read outcome.
         /// </summary>
-        private void ResetProgress()
+        private void ClosePort()
         {
             try
             {
-                bus?.CloseComPort();
+                engine?.CloseComPort();
             }
             catch (Exception closeException)
             {
