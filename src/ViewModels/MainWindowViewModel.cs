@@ -27,10 +27,11 @@
       private bool _isMenuOpen;
       private IBrush _connectionStatusColor;
       /// <summary>
-      /// Brush for the connected status; _offSC is used when disconnected and also at startup.
+      /// Brush for the connected status; _disconnectedColor is used when disconnected and also
+      /// at startup.
       /// </summary>
-      private readonly SolidColorBrush _onSC = new(Color.Parse("#ff5ec6c2"));
-      private readonly SolidColorBrush _offSC = new(Color.Parse("#ffcccccc"));
+      private readonly SolidColorBrush _connectedColor = new(Color.Parse("#ff5ec6c2"));
+      private readonly SolidColorBrush _disconnectedColor = new(Color.Parse("#ffcccccc"));
       internal string EcuStatusText
       {
           get => _ecuStatusText;
@@ -95,26 +96,26 @@
       private bool _isConnected;
       private readonly IFlashingService _flashingService;
 
-      private void ConnectedAction(bool action)
+      private void ConnectedAction(bool isConnected)
       {
           // Both branches publish the service, so listeners refresh on every change of connection
           // state.
-          if (action)
+          if (isConnected)
           {
-              ConnectionStatusColor = _onSC;
+              ConnectionStatusColor = _connectedColor;
               IsConnected = true;
               SendFlashingServiceMessage();
           }
           else
           {
-              ConnectionStatusColor = _offSC;
+              ConnectionStatusColor = _disconnectedColor;
               IsConnected = false;
               SendFlashingServiceMessage();
           }
       }
       private async Task WindowOpened(EventArgs args)
     {
-            await ExecuteOnReadECUInfo();
+            await ExecuteSelectPort();
     }
 
       private async Task SelectedPortChanged(SelectionChangedEventArgs args)
@@ -122,11 +123,11 @@
             try
             {
                 // The order matters here. ExecuteOnReadECU always ends by marking the state
-                // disconnected. ExecuteOnReadECUInfo then selects the port and sets it back to
+                // disconnected. ExecuteSelectPort then selects the port and sets it back to
                 // connected only if that succeeds. The unit info is read last, against the freshly
                 // selected port.
                 await ExecuteOnReadECU();
-                await ExecuteOnReadECUInfo();
+                await ExecuteSelectPort();
                 await ExecuteOnReadECUInfoAndUpdateStatus();
             }
             catch (Exception ex)
@@ -157,7 +158,7 @@
           _pages = new ObservableCollection<INavigationViewModel>();
           _devices = new ObservableCollection<string>(flashingService.GetPortNames());
 
-          ConnectionStatusColor = _offSC;
+          ConnectionStatusColor = _disconnectedColor;
 
           // Other screens ask for a connect or disconnect over the message bus, and those requests
           // are forwarded to the flashing service's connection.
@@ -170,7 +171,7 @@
           MessageBus.Current.Listen<DeviceConnectionStatus>()
               .Subscribe(b => ConnectedAction(b.IsConnected));
           MessageBus.Current.Listen<RaiseIsViewEnabledChangedEventMessage>()
-              .Subscribe(FlasherInfoMessageAction);
+              .Subscribe(IsViewEnabledChangedAction);
           MessageBus.Current.Listen<StatusUpdateEventMessage>()
               .Subscribe(m => AppendStatus(m.Status));
 
@@ -189,17 +190,17 @@
           _identifyButtonClickedCommand = ReactiveCommand.CreateFromTask(IdentifyButtonClicked);
       }
 
-      private void FlasherInfoMessageAction(RaiseIsViewEnabledChangedEventMessage flasherInfoMessage)
+      private void IsViewEnabledChangedAction(RaiseIsViewEnabledChangedEventMessage message)
       {
           // The enabled state of the view is taken from the message only while connected. The menu
           // state is always applied.
           if(IsConnected)
-            IsViewEnabled = flasherInfoMessage.IsViewEnabled;
+            IsViewEnabled = message.IsViewEnabled;
 
-          IsMenuOpen = flasherInfoMessage.CanNavigateBack;
+          IsMenuOpen = message.CanNavigateBack;
       }
 
-      private async Task ExecuteOnReadECUInfo()
+      private async Task ExecuteSelectPort()
       {
           try
           {
