@@ -22,7 +22,7 @@ namespace Flasher.Tests
             // As Open does: the page is reset, the file's bytes are taken and then corrected.
             page.Update();
             page.Set("_binary", image);
-            page.Call("StartWork", new Progress<string>(lines.Add));
+            page.Call("CorrectChecksums", new Progress<string>(lines.Add));
             Dispatcher.UIThread.RunJobs();
 
             Assert.Equal(expected, page.Get<byte[]>("_binary"));
@@ -31,7 +31,7 @@ namespace Flasher.Tests
             Assert.StartsWith("Calibration checksum corrected: ", lines[2]);
 
             page.Set("_binary", new byte[0x10000]);
-            var wrongSize = Assert.Throws<ArgumentException>(() => page.Call("StartWork", new Progress<string>()));
+            var wrongSize = Assert.Throws<ArgumentException>(() => page.Call("CorrectChecksums", new Progress<string>()));
             Assert.Equal("The image has 65536 bytes, not 524288", wrongSize.Message);
         }
     }

@@ -98,7 +98,7 @@ namespace Flasher.UI.Avalon.ViewModels
                     // Ends the first work session before the correction pass starts a second one
                     // that reports through the progress.
                     WorkFinished();
-                    StartWork(workProgress);
+                    CorrectChecksums(workProgress);
                 }
             }
             catch (Exception ex)
@@ -155,7 +155,7 @@ namespace Flasher.UI.Avalon.ViewModels
         /// <summary>
         /// Corrects checksums in place; _binary is passed by ref so the ECU may replace the array.
         /// </summary>
-        private void StartWork(IProgress<string> workProgress)
+        private void CorrectChecksums(IProgress<string> workProgress)
         {
             // Both a binary and an ECU are required; otherwise this throws, and the open handler
             // reports the message and clears the view.
