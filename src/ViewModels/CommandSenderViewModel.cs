@@ -41,7 +41,7 @@ namespace Flasher.UI.Avalon.ViewModels
             _sendCommandButtonClickedCommand = ReactiveCommand.CreateFromTask(SendCommandButtonClickedAsync, this.WhenAnyValue(x => x.IsViewEnabled));
 
             MessageBus.Current.Listen<SetProgramSplash>().Subscribe(message => OnSetProgramSplash(message));
-            MessageBus.Current.Listen<RequestFlasherPorts>().Subscribe(message => OnViewSelect(message));
+            MessageBus.Current.Listen<RequestFlasherPorts>().Subscribe(message => OnRequestFlasherPorts(message));
         }
 
         public string Icon
@@ -122,7 +122,7 @@ namespace Flasher.UI.Avalon.ViewModels
         /// The view is enabled exactly when the selected ECU is non-null, and that ECU becomes the
         /// send target.
         /// </summary>
-        private void OnViewSelect(RequestFlasherPorts message)
+        private void OnRequestFlasherPorts(RequestFlasherPorts message)
         {
             IsViewEnabled = message.GetEcu() != null;
             _ecu = message.GetEcu();
