@@ -104,10 +104,10 @@ namespace Flasher.UI.Avalon.ViewModels
                 // on the worker thread; CancellationToken.None means this run cannot be aborted.
                 await (WorkTask = Task.Run(() => DoResetAdaptations(statusMessage, Adaptations.Where(adaptation => adaptation.IsSelected), CancellationToken.None)));
             }
-            catch (Exception readException)
+            catch (Exception resetException)
             {
                 Initialize();
-                AppendStatus(Resources.CouldNotRead + readException.Message);
+                AppendStatus(Resources.CouldNotRead + resetException.Message);
             }
             finally
             {
@@ -145,8 +145,7 @@ namespace Flasher.UI.Avalon.ViewModels
             get
             {
                 // Adaptations must be non-null here, unlike in SelectAll, which checks for null.
-                var adaptationViewModel = Adaptations.FirstOrDefault((EcuAdaptationViewModel adaptation) => adaptation.IsSelected);
-                return adaptationViewModel != null;
+                return Adaptations.FirstOrDefault(adaptation => adaptation.IsSelected) != null;
             }
         }
 

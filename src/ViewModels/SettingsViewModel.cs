@@ -53,12 +53,12 @@ namespace Flasher.UI.Avalon.ViewModels
         {
             // Both flags are always sent together, so a receiver gets the complete current state
             // from any single message.
-            var tmp = new FlasherMessages.SettingsMessage();
+            var settingsMessage = new FlasherMessages.SettingsMessage();
 
-            tmp.DisableSafetyChecks(DisableSafetyChecks);
-            tmp.DisableChecksumCorrection(DisableChecksumCorrection);
+            settingsMessage.DisableSafetyChecks(DisableSafetyChecks);
+            settingsMessage.DisableChecksumCorrection(DisableChecksumCorrection);
 
-            MessageBus.Current.SendMessage(tmp);
+            MessageBus.Current.SendMessage(settingsMessage);
         }
 
         #endregion
