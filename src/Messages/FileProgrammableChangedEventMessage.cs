@@ -14,6 +14,6 @@ namespace Flasher.UI.Avalon.Messages
         /// <summary>
         /// Checksum correction off: the image is written as it is, changes and all.
         /// </summary>
-        internal bool IsChanged { get; set; }
+        internal bool IsChecksumCorrectionDisabled { get; set; }
     }
 }

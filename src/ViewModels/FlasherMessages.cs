@@ -40,7 +40,7 @@ namespace Flasher.UI.Avalon.ViewModels
         {
             internal void DisableSafetyChecks(bool disable) => IsFileProgrammable = disable;
 
-            internal void DisableChecksumCorrection(bool disable) => IsChanged = disable;
+            internal void DisableChecksumCorrection(bool disable) => IsChecksumCorrectionDisabled = disable;
         }
     }
 }

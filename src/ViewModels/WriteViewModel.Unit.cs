@@ -65,7 +65,7 @@ namespace Flasher.UI.Avalon.ViewModels
                 PerformChecksForFlashing(status);
             }
 
-            if (!_fileProgrammableChanged)
+            if (!_checksumCorrectionDisabled)
             {
                 PrepareBinaryFile(status);
             }

@@ -14,7 +14,7 @@ namespace Flasher.UI.Avalon.ViewModels
         private int _writeProgress;
         private bool _cancelVisible;
         private bool _fileProgrammable;
-        private bool _fileProgrammableChanged;
+        private bool _checksumCorrectionDisabled;
         private string _binaryName;
         private string _binaryFirmwareVersion;
         private string _icon;
@@ -203,7 +203,7 @@ namespace Flasher.UI.Avalon.ViewModels
             // The programmable flag lets an image whose firmware does not match still be accepted
             // by CheckBinaryFirmwareVersion.
             _fileProgrammable = message.IsFileProgrammable;
-            _fileProgrammableChanged = message.IsChanged;
+            _checksumCorrectionDisabled = message.IsChecksumCorrectionDisabled;
         }
 
         private void FinaliseAfterWork()
